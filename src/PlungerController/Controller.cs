@@ -108,6 +108,32 @@ namespace PlungerController
 			createController(true, true);
 		}
 
+		private void createController(bool resetNVM, bool resetScratchpad)
+		{
+			if (interruptMutex == null)
+			{
+				interruptMutex = new Mutex();
+			}
+			if (resetNVM)
+			{
+				Module1.NvmResetDefaults();
+			}
+			if (resetScratchpad)
+			{
+				Module1.ScratchpadReset();
+			}
+			timerHw = new TimerHW();
+			backEnd = new Thread(Module1.FirmwareMain);
+			backEnd.IsBackground = true;
+			backEnd.Start();
+			TimerHW.TimerHWEnable();
+		}
+
+		private void UpdateSasquatchVelocityData()
+		{
+			Module1.SetSasquatchVelocityData(sasquatchVelocity, sasquatchVelocityCode);
+		}
+
 		private void abortBackEnd()
 		{
 			backEnd.Abort();
