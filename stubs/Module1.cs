@@ -56,21 +56,15 @@ public static class Module1
 
 	public static int ParmSetValue(byte client, byte dataset, byte id, ushort value)
 	{
-		lock (parameters)
-		{
-			parameters[dataset << 8 | id] = value;
-		}
+		parameters[dataset << 8 | id] = value;
 		return 0;
 	}
 
 	public static ushort ParmGetValue(byte client, byte dataset, byte id)
 	{
-		lock (parameters)
-		{
-			ushort value;
-			parameters.TryGetValue(dataset << 8 | id, out value);
-			return value;
-		}
+		ushort value;
+		parameters.TryGetValue(dataset << 8 | id, out value);
+		return value;
 	}
 
 	public static void ParmLockDataset(byte client, byte dataset, int timeout)
@@ -88,10 +82,7 @@ public static class Module1
 
 	public static void NvmResetDefaults()
 	{
-		lock (parameters)
-		{
-			parameters.Clear();
-		}
+		parameters.Clear();
 	}
 
 	public static uint UiUtilsGetUnits()

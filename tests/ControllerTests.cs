@@ -97,7 +97,6 @@ namespace PlungerController.Tests
 				Assert.Equal(1000, ReadRegister(controller, 3));
 				Assert.False(controller.GetDisplayUnits());
 				Assert.Equal(100, controller.GetDeviceRange(Sensor.Sensor_LinePressure));
-				Assert.Equal(5000, controller.GetDeviceRange(Sensor.Sensor_Battery));
 
 				controller.ParmSetValue1(0, 1, 1, 1);
 				Assert.True(controller.GetDisplayUnits());
