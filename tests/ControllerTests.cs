@@ -187,6 +187,13 @@ namespace PlungerController.Tests
 					Thread.Sleep(100);
 				}
 				Assert.True(ClockSeconds(controller) >= before + 62);
+				Controller.disableInterrupts();
+				Thread.Sleep(200);
+				new TimerHWSim.TimerHW().Dispose();
+				Controller.enableInterrupts();
+				other = new Thread(() => controller.AdvanceTicks(1));
+				other.Start();
+				Assert.True(other.Join(5000));
 			}
 		}
 	}

@@ -57,9 +57,9 @@ namespace TimerHWSim
 			} while (cmd > 0);
 
 			// Rearmed by hand because AutoReset is false, so the next expiry cannot overlap this
-			// one.
-			tickTimer.Start();
+			// one; after the lock is released, as a disposed timer throws here.
 			Module1.enable_interrupts();
+			tickTimer.Start();
 		}
 
 		protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool A_0)
