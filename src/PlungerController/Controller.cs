@@ -335,9 +335,9 @@ namespace PlungerController
 			backEnd.Abort();
 		}
 
-		protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool A_0)
+		protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
 		{
-			if (A_0)
+			if (disposing)
 			{
 				backEnd.Abort();
 			}
