@@ -151,11 +151,11 @@ namespace PlungerController
 		 * @parm resetNVM - On the restart should we reset the NVM dataset and reload the defualts
 		 * @parm resetScratchpad - On the restart should we reset the scratchpad
 		 */
-		public void Restart([MarshalAs(UnmanagedType.U1)] bool resetNVM, [MarshalAs(UnmanagedType.U1)] bool resetScatchpad)
+		public void Restart([MarshalAs(UnmanagedType.U1)] bool resetNVM, [MarshalAs(UnmanagedType.U1)] bool resetScratchpad)
 		{
 			// The back-end thread is aborted before the controller is recreated.
 			backEnd.Abort();
-			createController(resetNVM, resetScatchpad);
+			createController(resetNVM, resetScratchpad);
 		}
 
 		public void KeyPress(Key keyId)
