@@ -315,13 +315,13 @@ namespace PlungerController
 		/// </summary>
 		public int ParmSetValue1(int client, int dataset, int id, int value)
 		{
-			byte other = (byte) client;
+			byte clientVal = (byte) client;
 			int retVal;
 			byte datasetVal = (byte) dataset;
-			Module1.ParmLockDataset(other, datasetVal, 1000);
+			Module1.ParmLockDataset(clientVal, datasetVal, 1000);
 			// Value is cast to ushort, so negative or larger inputs wrap.
-			retVal = Module1.ParmSetValue(other, datasetVal, (byte)id, (ushort)value);
-			Module1.ParmUnlockDataset(other, datasetVal);
+			retVal = Module1.ParmSetValue(clientVal, datasetVal, (byte)id, (ushort)value);
+			Module1.ParmUnlockDataset(clientVal, datasetVal);
 			return retVal;
 		}
 
