@@ -49,12 +49,12 @@ namespace TimerHWSim
 			Module1.disable_interrupts();
 
 			// Each timer expiry reports three ticks, not one.
-			uint cmd = 3;
+			uint ticks = 3;
 			do
 			{
 				Module1.TimerHwTickReportFunc();
-				cmd = cmd - 1;
-			} while (cmd > 0);
+				ticks = ticks - 1;
+			} while (ticks > 0);
 
 			// Rearmed by hand because AutoReset is false, so the next expiry cannot overlap this
 			// one; after the lock is released, as a disposed timer throws here.
