@@ -20,10 +20,9 @@ namespace TimerHWSim
 
 		private void disposeTimer()
 		{
-			IDisposable timer = tickTimer;
-			if (timer != null)
+			if (tickTimer != null)
 			{
-				timer.Dispose();
+				tickTimer.Dispose();
 			}
 		}
 
@@ -36,7 +35,7 @@ namespace TimerHWSim
 		{
 			Module1.disable_interrupts();
 			// Counts ticksToAdvance down to zero; zero or negative input reports no ticks.
-			for (int n = 0; 0 < ticksToAdvance; ++n)
+			while (0 < ticksToAdvance)
 			{
 				Module1.TimerHwTickReportFunc();
 				ticksToAdvance -= 1;
